@@ -105,7 +105,7 @@ namespace TamedCreatureXP
         /// data or drop prefab differ are still recognized.
         /// </summary>
         private static bool IsOurCape(ItemDrop.ItemData item) { return item != null && item.m_shared != null && (string.Equals(item.m_shared.m_name, ItemInternalName, StringComparison.Ordinal) || (item.m_dropPrefab != null && item.m_dropPrefab.name == ItemPrefabName)); }
-        private static List<Character> SnapshotCharacters()
+        internal static List<Character> SnapshotCharacters()
         {
             var snapshot = new List<Character>();
             var field = AccessTools.Field(typeof(Character), "s_characters");
@@ -290,7 +290,7 @@ namespace TamedCreatureXP
             Plugin.ModLog.LogInfo("Registered Beastbond Cape at the Black Forge (6 Asksvin hide, 2 Morgen sinew, 5 Flametal).");
         }
 
-        private static void RefreshKnownRecipes()
+        internal static void RefreshKnownRecipes()
         {
             try { var method = AccessTools.Method(typeof(Player), "UpdateKnownRecipesList"); if (Player.m_localPlayer != null && method != null) method.Invoke(Player.m_localPlayer, null); }
             catch (Exception ex) { Plugin.ModLog.LogDebug("Could not refresh known recipes after the cape milestone: " + ex.Message); }
