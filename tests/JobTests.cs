@@ -227,10 +227,18 @@ namespace TamedCreatureXP.Tests
             var rebuilt = wolf.GetComponentsInChildren<Container>(true).Single();
             Assert.NotSame(opened, rebuilt);
             Assert.Equal("Resin", rebuilt.GetInventory().GetAllItems().Single().m_dropPrefab.name);
+            // Its wisp floats above the creature until the creature is gone.
+            var wisps = (System.Collections.IDictionary)AccessTools.Field(typeof(CreatureBackpack), "Wisps").GetValue(null);
+            var wisp = (GameObject)wisps[rebuilt];
+            Assert.InRange(wisp.transform.position.y - wolf.transform.position.y, 2.05f, 2.35f);
+            Assert.NotNull(wisp.GetComponent<Light>());
             // A creature that already carries one is not given a second.
             inventory.AddItem(backpack = World.Item("TamedCreatureXP_CreatureBackpack"));
             Assert.False(wolf.GetComponent<Tameable>().UseItem(World.Player, backpack));
             inventory.RemoveOneItem(backpack);
+            Run(() => Host.Step(0.1f));
+            Assert.True(wisp == null);
+            Assert.False(wisps.Contains(rebuilt));
         }
 
         [Fact]
