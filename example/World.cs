@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -27,7 +26,8 @@ namespace TamedCreatureXP.Example
             foreach (var station in new[] { "blackforge", "piece_workbench" }) ZNetScene.instance.m_prefabs.Add(Prefab(station, typeof(CraftingStation)));
             // A creature prefab stays inactive so that it never wakes as a live creature.
             ZNetScene.instance.m_prefabs.Add(Prefab("Wolf", typeof(ZNetView), typeof(Character), typeof(Tameable)));
-            Player = Spawn<Player>("Player", false);
+            Player = Prefab("Player", typeof(ZNetView), typeof(Player)).GetComponent<Player>();
+            Player.gameObject.SetActive(true);
             Player.m_localPlayer = Player;
             Chainloader.LoadPlugin(typeof(Jotunn.Main));
             foreach (var type in loadedBefore) Chainloader.LoadPlugin(type);
@@ -36,9 +36,9 @@ namespace TamedCreatureXP.Example
             Chainloader.LoadPlugin(typeof(AzuAutoStore.Plugin));
         }
 
-        public static T Spawn<T>(string prefab, bool tamed, int level = 1, float health = 200f) where T : Character
+        public static Character Spawn(string prefab, bool tamed, int level = 1, float health = 200f)
         {
-            var creature = Prefab(prefab, typeof(ZNetView), typeof(T), typeof(Tameable)).GetComponent<T>();
+            var creature = Prefab(prefab, typeof(ZNetView), typeof(Character), typeof(Tameable)).GetComponent<Character>();
             creature.m_name = prefab;
             creature.m_health = health;
             creature.gameObject.SetActive(true);
@@ -46,8 +46,6 @@ namespace TamedCreatureXP.Example
             creature.SetLevel(level);
             return creature;
         }
-
-        public static Character Spawn(string prefab, bool tamed, int level = 1, float health = 200f) => Spawn<Character>(prefab, tamed, level, health);
 
         /// <summary>One hit from the attacker through Character.Damage, as the game's attacks land.</summary>
         public static void Hit(Character attacker, Character victim, float damage)

@@ -172,8 +172,8 @@ namespace TamedCreatureXP
             {
                 if (item == null || item.m_shared == null || item.m_shared.m_name != ItemInternalName || user == null) return true;
                 var creature = __instance.GetComponent<Character>();
-                var zdo = GetZdo(creature, true);
-                if (zdo == null || !Plugin.IsAllowedTamedCreature(creature) || zdo.GetBool(HasBackpackKey) || !user.GetInventory().RemoveOneItem(item)) return true;
+                var zdo = Plugin.IsAllowedTamedCreature(creature) ? GetZdo(creature, true) : null;
+                if (zdo == null || zdo.GetBool(HasBackpackKey) || !user.GetInventory().RemoveOneItem(item)) return true;
                 zdo.Set(HasBackpackKey, true);
                 EnsureAttachedBackpack(creature);
                 __result = true;

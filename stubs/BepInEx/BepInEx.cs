@@ -55,7 +55,6 @@ namespace BepInEx.Bootstrap
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public static class Chainloader
@@ -72,11 +71,9 @@ namespace BepInEx.Bootstrap
                 Console.WriteLine("[Error  :BepInEx] Skipping " + metadata.Name + ": missing hard dependency " + dependency.DependencyGUID);
                 return null;
             }
-            var info = new PluginInfo { Metadata = metadata };
-            PluginInfos[metadata.GUID] = info;
+            PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
             if (s_manager == null) s_manager = new GameObject("BepInEx_Manager");
-            info.Instance = (BaseUnityPlugin)s_manager.AddComponent(type);
-            return info.Instance;
+            return (BaseUnityPlugin)s_manager.AddComponent(type);
         }
     }
 }
@@ -198,11 +195,10 @@ namespace BepInEx.Configuration
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
-            Description = description; AcceptableValues = acceptableValues; Tags = tags;
+            Description = description; Tags = tags;
         }
 
         public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
         public object[] Tags { get; }
     }
 

@@ -198,7 +198,6 @@ namespace UnityEngine
         public Transform transform => m_gameObject.transform;
         public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
     }
 
@@ -310,7 +309,6 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public override string ToString() => "(" + x + ", " + y + ", " + z + ")";
     }
 
     [Serializable]
@@ -332,7 +330,7 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
     }
 
-    public enum KeyCode { None = 0, E = 101, P = 112 }
+    public enum KeyCode { None = 0, P = 112 }
 
     public static class Input
     {

@@ -223,10 +223,7 @@ public class Piece : MonoBehaviour
     }
 }
 
-public class CraftingStation : MonoBehaviour
-{
-    public string m_name = "";
-}
+public class CraftingStation : MonoBehaviour { }
 
 /// <summary>A grid of width x height slots, kept here as an ordered list with that many places.</summary>
 public class Inventory
