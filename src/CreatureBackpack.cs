@@ -25,7 +25,6 @@ namespace TamedCreatureXP
         private static Recipe _recipe;
         private static bool _warnedRegistration;
         private static bool _azuAutoStorePatched;
-        private static Character _openCreature;
         private static Container _openBackpack;
         private static readonly Dictionary<Container, GameObject> Wisps = new Dictionary<Container, GameObject>();
 
@@ -107,24 +106,24 @@ namespace TamedCreatureXP
             EnsureAttachedBackpack(creature);
             var backpack = FindBackpack(creature); if (backpack == null) return;
             // A backpack still open is written before another one takes its place.
-            if (_openBackpack != null) SaveBackpack(_openCreature, _openBackpack);
-            _openCreature = creature; _openBackpack = backpack;
+            if (_openBackpack != null) SaveBackpack(_openBackpack);
+            _openBackpack = backpack;
             InventoryGui.instance.Show(backpack);
         }
 
         internal static void SaveIfOpen()
         {
-            if (_openBackpack == null) { _openCreature = null; return; }
-            SaveBackpack(_openCreature, _openBackpack);
+            if (_openBackpack == null) return;
+            SaveBackpack(_openBackpack);
             // Once the screen has closed the contents have been written one last time above, and
             // the backpack is forgotten.
-            if (InventoryGui.instance == null || !InventoryGui.instance.IsContainerOpen()) { _openCreature = null; _openBackpack = null; }
+            if (InventoryGui.instance == null || !InventoryGui.instance.IsContainerOpen()) _openBackpack = null;
         }
 
         internal static void SaveForPortablePals(Character creature)
         {
             var backpack = FindBackpack(creature);
-            if (backpack != null) SaveBackpack(creature, backpack);
+            if (backpack != null) SaveBackpack(backpack);
         }
 
         internal static void WritePortablePalsData(ZDO zdo, IDictionary<string, string> data)
@@ -195,9 +194,10 @@ namespace TamedCreatureXP
             return null;
         }
 
-        private static void SaveBackpack(Character creature, Container backpack)
+        /// <summary>Writes the backpack's inventory to the ZDO of the creature that carries it.</summary>
+        private static void SaveBackpack(Container backpack)
         {
-            var zdo = GetZdo(creature, true); if (zdo == null || backpack == null || backpack.GetInventory() == null) return;
+            var zdo = GetZdo(backpack.GetComponentInParent<Character>(), true); if (zdo == null || backpack.GetInventory() == null) return;
             var package = new ZPackage(); backpack.GetInventory().Save(package);
             zdo.Set(ContentsKey, package.GetBase64());
         }

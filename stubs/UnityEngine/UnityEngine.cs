@@ -198,6 +198,7 @@ namespace UnityEngine
         public Transform transform => m_gameObject.transform;
         public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
+        public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
     }
 
