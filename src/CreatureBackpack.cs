@@ -217,8 +217,8 @@ namespace TamedCreatureXP
             var saddle = database.GetItemPrefab("SaddleLox");
             if (saddle == null) saddle = database.GetItemPrefab("SaddleAsksvin");
             if (saddle == null) throw new InvalidOperationException("Could not find the Lox saddle prefab (SaddleLox) for the creature backpack.");
-            // The clone is deactivated so that it serves only as a prefab.
-            var prefab = UnityEngine.Object.Instantiate(saddle); prefab.name = ItemPrefabName; prefab.SetActive(false);
+            // The clone is made under the inactive prefab container so that it serves only as a prefab.
+            var prefab = UnityEngine.Object.Instantiate(saddle, CreatureCape.PrefabContainer()); prefab.name = ItemPrefabName;
             var drop = prefab.GetComponent<ItemDrop>();
             if (drop == null || drop.m_itemData == null || drop.m_itemData.m_shared == null)
             {

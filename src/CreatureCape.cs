@@ -19,6 +19,7 @@ namespace TamedCreatureXP
         private const int UnlockLevel = 3;
         private static ObjectDB _registeredObjectDb;
         private static GameObject _itemPrefab;
+        private static GameObject _prefabContainer;
         private static Recipe _recipe;
         private static bool _recipeUnlocked;
         private static object _jotunnCustomItem;
@@ -119,6 +120,16 @@ namespace TamedCreatureXP
             return snapshot;
         }
 
+        /// <summary>
+        /// An inactive holder kept across scene loads: clones made under it never wake, and they
+        /// stay active themselves, so the copies the game makes of them do wake.
+        /// </summary>
+        internal static Transform PrefabContainer()
+        {
+            if (_prefabContainer == null) { _prefabContainer = new GameObject("TamedCreatureXP_Prefabs"); _prefabContainer.SetActive(false); UnityEngine.Object.DontDestroyOnLoad(_prefabContainer); }
+            return _prefabContainer.transform;
+        }
+
         private static void EnsureObjectDbRegistration()
         {
             var database = ObjectDB.instance; if (database == null) return;
@@ -134,9 +145,9 @@ namespace TamedCreatureXP
             // Clearing the cached database makes the next call try registration again instead of
             // treating this database as done while no cape exists.
             if (ash == null) { _registeredObjectDb = null; if (!_warnedRegistration) { _warnedRegistration = true; Plugin.ModLog.LogWarning("Could not find the Ashen Cape prefab (CapeAsh) for the custom creature XP cape."); } return; }
-            // The clone is deactivated so the template never appears in the scene as a live
-            // object; it serves only as a prefab.
-            _itemPrefab = UnityEngine.Object.Instantiate(ash); _itemPrefab.name = ItemPrefabName; _itemPrefab.SetActive(false);
+            // The clone is made under the inactive prefab container so the template never appears
+            // in the scene as a live object; it serves only as a prefab.
+            _itemPrefab = UnityEngine.Object.Instantiate(ash, PrefabContainer()); _itemPrefab.name = ItemPrefabName;
             var capeDrop = _itemPrefab.GetComponent<ItemDrop>();
             if (capeDrop == null || capeDrop.m_itemData == null || capeDrop.m_itemData.m_shared == null)
             {

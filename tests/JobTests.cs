@@ -153,6 +153,17 @@ namespace TamedCreatureXP.Tests
             Assert.True(recipe.m_enabled);
             Assert.True(World.Player.IsRecipeKnown("$item_tamedcreaturexp_beastbondcape"));
             Assert.Equal(1695 + 9 + 100, XP(wolf));
+
+            // Against a new ObjectDB whose templates are live, as the game's are, no clone wakes.
+            try
+            {
+                var fresh = new GameObject("ObjectDB").AddComponent<ObjectDB>();
+                foreach (var name in new[] { "CapeAsh", "SaddleLox" }) { var item = new GameObject(name); item.AddComponent<ZNetView>(); item.AddComponent<ItemDrop>(); fresh.m_items.Add(item); }
+                Host.Run(3.5f);
+                var backpack = (GameObject)AccessTools.Field(typeof(CreatureBackpack), "_itemPrefab").GetValue(null);
+                foreach (var clone in new[] { fresh.GetItemPrefab("TamedCreatureXP_BeastbondCape"), backpack }) Assert.False(clone.GetComponent<ZNetView>().IsValid());
+            }
+            finally { ObjectDB.instance = database; Host.Run(3.5f); }
         }
 
         [Fact]

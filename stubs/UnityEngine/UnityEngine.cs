@@ -25,12 +25,16 @@ namespace UnityEngine
         private static bool IsGone(Object o) => ReferenceEquals(o, null) || o.m_destroyed;
 
         /// <summary>Copies a GameObject, its children and its components' serialized fields.</summary>
-        public static T Instantiate<T>(T original) where T : Object
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
+
+        /// <summary>The copy is made under the parent: it wakes only when active in the hierarchy there.</summary>
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             var map = new Dictionary<Object, Object>();
             var source = (GameObject)(Object)original;
             var clone = CloneObject(source, map);
             clone.name = source.name + "(Clone)";
+            if (parent != null) { clone.transform.parent = parent; clone.transform.localPosition = source.transform.localPosition; }
             foreach (var pair in map)
                 if (pair.Key is Component from && !(from is Transform)) CopyFields(from, pair.Value, map);
             if (clone.activeInHierarchy) clone.Wake();
@@ -84,6 +88,9 @@ namespace UnityEngine
             CopyFields(value, clone, map);
             return clone;
         }
+
+        /// <summary>The stand-in has one scene that is never unloaded, so every object already outlives it.</summary>
+        public static void DontDestroyOnLoad(Object target) { }
 
         /// <summary>As in Unity, the object goes at the end of the current frame.</summary>
         public static void Destroy(Object obj)
